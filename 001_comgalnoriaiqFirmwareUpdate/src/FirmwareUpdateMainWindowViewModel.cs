@@ -65,10 +65,12 @@ namespace com.galnoria.iqFirmwareUpdate
 
 						switch (communicator.DeviceIdentity)
 						{
-							case Iq2GadgetIdentity.CDSU:
+							case Iq2GadgetIdentity.iqInterfaceR0:
+							case Iq2GadgetIdentity.iqInterfaceR1:
 								_deviceCommunicator = new iqInterfaceCommunicator(communicator);
 								break;
-							case Iq2GadgetIdentity.iqLink:
+							case Iq2GadgetIdentity.iqLinkG02:
+							case Iq2GadgetIdentity.iqLinkG05:
 								_deviceCommunicator = new iqLinkCommunicator(communicator);
 								break;
 							default:
@@ -206,7 +208,7 @@ namespace com.galnoria.iqFirmwareUpdate
 					return NOT_CONNECTED_STRING;
 				}
 
-				string product = _deviceCommunicator?.DeviceIdentity == Iq2GadgetIdentity.iqMaster || _deviceCommunicator?.DeviceIdentity == Iq2GadgetIdentity.iqLink ? "CDSU" : "iqLink";
+				string product = _deviceCommunicator?.DeviceIdentity == Iq2GadgetIdentity.iqInterfaceR0 || _deviceCommunicator?.DeviceIdentity == Iq2GadgetIdentity.iqInterfaceR1 ? "CDSU" : "iqLink";
 				return $"ID:{product}; FW:{_deviceCommunicator?.SwVersion?.ToString() ?? "Device in bootloader mode"}; SN:{_deviceCommunicator?.ProductInfo?.SerialNumber};";
 			}
 		}

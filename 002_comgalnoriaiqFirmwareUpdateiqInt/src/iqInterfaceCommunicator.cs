@@ -41,14 +41,14 @@ namespace com.galnoria.iqFirmwareUpdate.iqInterface
             }
 
             IQBoot bootLoader = new IQBoot(_communicator.ProtocolCommunicator, _communicator.CurrentMode);
-            bootLoader.updateFirmware(IQCommChannel.Channel1, firmwareFile, forceBLUpdate, progress, _communicator.BootloaderVersion);
+            bootLoader.updateFirmware(IQCommChannel.IQInterface, firmwareFile, forceBLUpdate, progress, _communicator.BootloaderVersion);
 
             if (firmwareFile.MonitorFirmwareFile != null)
             {
-                // The monitor image goes over Channel0 and never forces a bootloader update, even
+                // The monitor image goes over IQMonitor and never forces a bootloader update, even
                 // when the main image did.
                 forceBLUpdate = false;
-                bootLoader.updateFirmware(IQCommChannel.Channel0, firmwareFile.MonitorFirmwareFile, forceBLUpdate, progress, _communicator.BootloaderVersion);
+                bootLoader.updateFirmware(IQCommChannel.IQMonitor, firmwareFile.MonitorFirmwareFile, forceBLUpdate, progress, _communicator.BootloaderVersion);
             }
 
             _communicator.Reconnect(4000);

@@ -44,15 +44,15 @@ namespace com.galnoria.iqFirmwareUpdate.iqLink
                 // First throws if no embedded resource name contains the key file name.
                 var keyFileName = assembly.GetManifestResourceNames().First(item => item.Contains("key_iqlink.txt"));
                 var key = Utils.LoadBinaryFilesFromResource(assembly, keyFileName);
-                metaInfoProvider.WriteMetaInfo(IQCommChannel.IQ_CHANNEL_MONITOR, IQGadgetID.GADGET_ID_IQ2LINK, DeviceIdentity, ProductInfo, _communicator.BootloaderVersion, _communicator.CurrentMode, key);
+                metaInfoProvider.WriteMetaInfo(IQCommChannel.IQInterface, IQGadgetID.IQLink, DeviceIdentity, ProductInfo, _communicator.BootloaderVersion, _communicator.CurrentMode, key);
             }
             var iqBoot = new IQBoot(_communicator.ProtocolCommunicator, _communicator.CurrentMode);
-            iqBoot.updateFirmware(IQCommChannel.IQ_CHANNEL_MONITOR, firmwareFile, firstInBatch, progress, _communicator.BootloaderVersion);
+            iqBoot.updateFirmware(IQCommChannel.IQInterface, firmwareFile, firstInBatch, progress, _communicator.BootloaderVersion);
             // update the appl
             if (firmwareFile.MonitorFirmwareFile != null)
             {
                 firstInBatch = false;   // we keep it false no matte what
-                iqBoot.updateFirmware(IQCommChannel.IQ_CHANNEL_APPL, firmwareFile.MonitorFirmwareFile, firstInBatch, progress, _communicator.BootloaderVersion);
+                iqBoot.updateFirmware(IQCommChannel.IQMonitor, firmwareFile.MonitorFirmwareFile, firstInBatch, progress, _communicator.BootloaderVersion);
             }
 
             // IQ2 has to go through a reset to change compatibility mode
@@ -61,17 +61,17 @@ namespace com.galnoria.iqFirmwareUpdate.iqLink
             // the ones captured before it.
             iqBoot = new IQBoot(_communicator.ProtocolCommunicator, _communicator.CurrentMode);
 
-            if (_communicator.CurrentMode == IQGadgetOperatingMode.IQ_GADGET_MODE_BOOTLOADER && _communicator.BootloaderVersion.IsEqualOrGreater(3, 0, 0, 0))
+            if (_communicator.CurrentMode == IQGadgetOperatingMode.Boot && _communicator.BootloaderVersion.IsEqualOrGreater(3, 0, 0, 0))
             {
-                iqBoot.WriteApplCrc(IQCommChannel.IQ_CHANNEL_MONITOR, firmwareFile);
-                iqBoot.resetIQI(IQCommChannel.IQ_CHANNEL_MONITOR);
+                iqBoot.WriteApplCrc(IQCommChannel.IQInterface, firmwareFile);
+                iqBoot.resetIQI(IQCommChannel.IQInterface);
                 // IQ2 has to go through a reset to change compatibility mode
                 _communicator.Reconnect(4000);
             }
 
             // Still being in bootloader mode at this point means the update did not take, so it is
             // reported as a failure.
-            if (_communicator.CurrentMode == IQGadgetOperatingMode.IQ_GADGET_MODE_BOOTLOADER)
+            if (_communicator.CurrentMode == IQGadgetOperatingMode.Boot)
             {
                 throw new Exception("Firmware update was not successfull. Please repeat.");
             }

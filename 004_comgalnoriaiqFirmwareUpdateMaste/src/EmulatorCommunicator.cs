@@ -10,7 +10,7 @@ namespace com.galnoria.iqFirmwareUpdate.MasterEmulator
 
     public class EmulatorCommunicator : IDeviceCommunicator
     {
-        public Iq2GadgetIdentity DeviceIdentity => Iq2GadgetIdentity.MasterUnit;
+        public Iq2GadgetIdentity DeviceIdentity => Iq2GadgetIdentity.Emulator;
         
         public IQVersion SwVersion => new IQVersion(1, 0);
 

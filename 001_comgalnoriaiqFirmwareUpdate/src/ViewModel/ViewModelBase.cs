@@ -19,8 +19,8 @@ namespace com.galnoria.iqFirmwareUpdate.ViewModel
         /// </summary>
         protected const string NotConnectedString = "Not connected";
 
-        protected IQGadgetOperatingMode _connectedMode = IQGadgetOperatingMode.Undetermined;
-        protected IQGadgetID _connectedGadgetId = IQGadgetID.Undetermined;
+        protected IQGadgetOperatingMode _connectedMode = IQGadgetOperatingMode.AutoDetect;
+        protected IQGadgetID _connectedGadgetId = IQGadgetID.ReservedID;
 
         protected Window _attachedWindow;
 
@@ -29,13 +29,13 @@ namespace com.galnoria.iqFirmwareUpdate.ViewModel
 
 
         /// <summary>
-        /// Undetermined shows as "Not connected"; any other mode shows its enum name.
+        /// AutoDetect shows as "Not connected"; any other mode shows its enum name.
         /// </summary>
         public string ConnectedModeString
         {
             get
             {
-                if (IQGadgetOperatingMode.Undetermined == _connectedMode)
+                if (IQGadgetOperatingMode.AutoDetect == _connectedMode)
                     return NotConnectedString;
 
                 return _connectedMode.ToString();
@@ -70,7 +70,7 @@ namespace com.galnoria.iqFirmwareUpdate.ViewModel
         {
             get
             {
-                if (_connectedMode == IQGadgetOperatingMode.MasterMode)
+                if (_connectedMode == IQGadgetOperatingMode.IOLMaster)
                     return true;
 
                 return false;
@@ -81,7 +81,7 @@ namespace com.galnoria.iqFirmwareUpdate.ViewModel
         {
             get
             {
-                if (_connectedMode == IQGadgetOperatingMode.DeviceMode)
+                if (_connectedMode == IQGadgetOperatingMode.GenericDevice)
                     return true;
 
                 return false;
@@ -92,7 +92,7 @@ namespace com.galnoria.iqFirmwareUpdate.ViewModel
         {
             get
             {
-                if (_connectedMode == IQGadgetOperatingMode.MonitorMode)
+                if (_connectedMode == IQGadgetOperatingMode.IOLMonitor)
                     return true;
 
                 return false;
@@ -145,8 +145,8 @@ namespace com.galnoria.iqFirmwareUpdate.ViewModel
         /// </summary>
         protected virtual void GadgetManager_Disconnected()
         {
-            _connectedGadgetId = IQGadgetID.Undetermined;
-            _connectedMode = IQGadgetOperatingMode.Undetermined;
+            _connectedGadgetId = IQGadgetID.ReservedID;
+            _connectedMode = IQGadgetOperatingMode.AutoDetect;
 
             ConnectedDeviceString = NotConnectedString;
             SerialNumberString = NotConnectedString;

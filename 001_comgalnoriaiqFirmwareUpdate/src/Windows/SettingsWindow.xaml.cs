@@ -38,7 +38,7 @@ namespace com.galnoria.iqFirmwareUpdate.Windows
         {
             // The dialog closes with true only when the connection attempt reports success;
             // otherwise it stays open.
-            if (_settingsWindowViewModel.Try2ConnectToGadget(Shared.DataTypes.IQGadgetOperatingMode.MonitorMode))
+            if (_settingsWindowViewModel.Try2ConnectToGadget(Shared.DataTypes.IQGadgetOperatingMode.IOLMonitor))
             {
                 DialogResult = true;
                 Close();

@@ -47,7 +47,7 @@ namespace com.galnoria.iqFirmwareUpdate.Windows
         {
             get
             {
-                if (_connectionConfiguration.CommunicationType == CommunicationTypes.Serial)
+                if (_connectionConfiguration.CommunicationType == CommunicationTypes.SerialPort)
                 {
                     return true;
                 }
@@ -56,9 +56,9 @@ namespace com.galnoria.iqFirmwareUpdate.Windows
             }
             set
             {
-                if (value == (_connectionConfiguration.CommunicationType == CommunicationTypes.Serial)) return;
+                if (value == (_connectionConfiguration.CommunicationType == CommunicationTypes.SerialPort)) return;
 
-                _connectionConfiguration.CommunicationType = CommunicationTypes.Serial;
+                _connectionConfiguration.CommunicationType = CommunicationTypes.SerialPort;
 
                 NotifyPropertyChanged();
             }
@@ -69,7 +69,7 @@ namespace com.galnoria.iqFirmwareUpdate.Windows
         {
             get
             {
-                if (_connectionConfiguration.CommunicationType == CommunicationTypes.Eth)
+                if (_connectionConfiguration.CommunicationType == CommunicationTypes.EthernetPort)
                 {
                     return true;
                 }
@@ -78,9 +78,9 @@ namespace com.galnoria.iqFirmwareUpdate.Windows
             }
             set
             {
-                if (value == (_connectionConfiguration.CommunicationType == CommunicationTypes.Eth)) return;
+                if (value == (_connectionConfiguration.CommunicationType == CommunicationTypes.EthernetPort)) return;
 
-                _connectionConfiguration.CommunicationType = CommunicationTypes.Eth;
+                _connectionConfiguration.CommunicationType = CommunicationTypes.EthernetPort;
 
                 NotifyPropertyChanged();
             }

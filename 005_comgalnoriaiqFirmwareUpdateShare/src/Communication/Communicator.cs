@@ -94,7 +94,7 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.Communication
             if (CurrentMode == IQGadgetOperatingMode.Boot)
                 result = new IQVersion(ProtocolCommunicator.SendRecvCommand(
                                         IQCommChannel.IQInterface,
-                                        (byte)IQInterfaceCmd.GetBootloaderVersion,
+                                        (byte)IQCommandBoot.IQCOMM_BOOTLOADER_VERSION,
                                         new List<byte>(0) { 0x00 }));
             else
                 result = ProtocolCommunicator.ReadBootloaderVersion();
@@ -110,7 +110,7 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.Communication
                 // keep their defaults: flags false and variant "00".
                 var serialNumbersBytes =   ProtocolCommunicator.SendRecvCommand(
                     IQCommChannel.IQInterface,
-                    (byte) IQInterfaceCmd.GetSerialNumber,
+                    (byte) IQCommandBoot.IQCOMM_BOOTLOADER_READ_SERIAL_NUMBER,
                     new List<byte> {0x00});
 
                 ProductInfo = new IQProductInfo();
@@ -120,7 +120,7 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.Communication
 
                 var id = (IQGadgetID)ProtocolCommunicator.SendRecvCommand(
                             IQCommChannel.IQInterface,
-                            (byte)IQInterfaceCmd.GetHardwareID,
+                            (byte)IQCommandBoot.IQCOMM_BOOTLOADER_READ_DEVICE_ID,
                             new List<byte>(0) { 0x00 }).ElementAt(0);
                 // In boot mode only IQLink is accepted, and it is always taken as G05.
                 if (id == IQGadgetID.IQLink)

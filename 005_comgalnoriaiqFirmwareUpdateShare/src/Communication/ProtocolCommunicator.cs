@@ -66,7 +66,7 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.Communication
 				// Try to read iolink operation mode
 				var txBytes = new List<byte>();
 				txBytes.Add((byte)IQCommand.ReadIQPar);
-				txBytes.Add((byte)IQPar.IOLINKMODE);
+				txBytes.Add((byte)IQPar.IQParIQIOperMode);
 				var iolinkMode = transmitCom.SendRecv(IQCommChannel.IOLink, txBytes).ElementAt(0);
 				// The first reply byte is cast straight to the mode enum.
 				return (IQGadgetOperatingMode)iolinkMode;
@@ -76,7 +76,7 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.Communication
 			{
 				// Otherwise read bootloader version and assume that we're in bootloader
 				var bootBytes = new List<byte>();
-				bootBytes.Add((byte)IQCommand.ComGetBootVersion);
+				bootBytes.Add((byte)IQCommandBoot.IQCOMM_BOOTLOADER_VERSION);
 				bootBytes.Add((byte)IQPar.IQParBootVersion);
 				// The version object is discarded; only the completed exchange matters here.
 				new IQVersion(transmitCom.SendRecv(IQCommChannel.IQInterface, bootBytes), 4);
@@ -92,7 +92,7 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.Communication
 				throw new InvalidProgramException("Reading firmware version in bootloader mode unsupported");
 			}
 			txBytes.Add((byte)IQCommand.ReadIQPar);
-			txBytes.Add((byte)IQPar.GWFW_VER);
+			txBytes.Add((byte)IQPar.IQParApplVersion);
 			var swVersion = transmitCom.SendRecv(IQCommChannel.IOLink, txBytes);
 			return swVersion;
 		}

@@ -23,14 +23,14 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.Interfaces
         /// </summary>
         /// <param name="percentProcessed"></param>
         /// <param name="message"></param>
-        void Report(int percentProcessed, string message);
+        void Report(int percentProcessed, string message = "");
 
         /// <summary>
         /// to be called for single item done. When an action is done, the other progress number is incremnented accordingly
         /// User can cancel here the operation
         /// </summary>
         /// <param name="message"></param>
-        void Next(string message);
+        void Next(string message = "");
 
         /// <summary>
         /// Allows to set/get the flag to cancel the operation
