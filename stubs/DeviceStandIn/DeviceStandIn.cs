@@ -33,6 +33,7 @@ namespace com.galnoria.iqFirmwareUpdate.Stubs
         private readonly Dictionary<(ushort, byte), List<byte>> _values = new Dictionary<(ushort, byte), List<byte>>();
         private readonly Dictionary<ushort, List<byte>> _addedIsdus = new Dictionary<ushort, List<byte>>();
         private readonly Queue<List<byte>> _events = new Queue<List<byte>>();
+        private volatile bool _stopped;
         private bool _applicationRuns;
         private byte _masterState;
         private List<byte> _pdIn = new List<byte>();
@@ -86,6 +87,7 @@ namespace com.galnoria.iqFirmwareUpdate.Stubs
 
         public void Dispose()
         {
+            _stopped = true;
             _listener.Stop();
         }
 
@@ -108,7 +110,7 @@ namespace com.galnoria.iqFirmwareUpdate.Stubs
                 {
                     client = _listener.AcceptTcpClient();
                 }
-                catch (SocketException)
+                catch (Exception) when (_stopped)
                 {
                     return;
                 }
