@@ -80,6 +80,22 @@ namespace com.galnoria.iqFirmwareUpdate.Tests
         }
 
         [Fact]
+        public void WrittenOperatingModeHoldsOnTheNextConnection()
+        {
+            using var standIn = new DeviceStandIn(0, iqLink: true);
+            var configuration = TestGadget.Ethernet(standIn);
+
+            using (var communicator = new Communicator(configuration))
+            {
+                Assert.Equal(IQGadgetOperatingMode.IOLMaster, communicator.CurrentMode);
+                communicator.ProtocolCommunicator.writeIQCommPar(IQPar.IQParIQIOperMode, new List<byte> { (byte)IQGadgetOperatingMode.IOLMonitor });
+            }
+
+            using var again = new Communicator(configuration);
+            Assert.Equal(IQGadgetOperatingMode.IOLMonitor, again.CurrentMode);
+        }
+
+        [Fact]
         public void ProductInfoRecordReadsBackWhatItWrote()
         {
             var record = new List<byte> { (byte)'3', (byte)'4', 0, 0, 0, 0, 0, 0x01, 0x02, 0x03 };

@@ -5,9 +5,11 @@ using System.IO.Ports;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Data;
+using iqFirmwareUpdate.Utils;
 
 namespace com.galnoria.iqFirmwareUpdate.Windows
 {
+    using com.galnoria.iqFirmwareUpdate.Shared.Communication;
     using com.galnoria.iqFirmwareUpdate.Shared.Configuration;
     using com.galnoria.iqFirmwareUpdate.Shared.DataTypes;
 
@@ -319,14 +321,31 @@ namespace com.galnoria.iqFirmwareUpdate.Windows
             NotifyPropertyChanged("");
         }
 
+        /// <summary>
+        /// Connects with the edited configuration, puts the gadget in requestedMode when it runs in
+        /// another one, and releases the connection.
+        /// </summary>
         public void ConnectToGadget(IQGadgetOperatingMode requestedMode)
         {
+            using (var communicator = new Communicator(_connectionConfiguration))
+            {
+                if (communicator.CurrentMode != requestedMode)
+                {
+                    communicator.ProtocolCommunicator.writeIQCommPar(IQPar.IQParIQIOperMode, new List<byte> { (byte)requestedMode });
+                }
+            }
         }
 
 
         public bool Try2ConnectToGadget(IQGadgetOperatingMode requestedMode)
         {
-            return false;
+            bool connected = false;
+            _attachedWindow.UIAction("Cannot connect to the gadget", () =>
+            {
+                ConnectToGadget(requestedMode);
+                connected = true;
+            });
+            return connected;
         }
 
 
