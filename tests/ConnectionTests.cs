@@ -96,6 +96,22 @@ namespace com.galnoria.iqFirmwareUpdate.Tests
         }
 
         [Fact]
+        public void SettingsStartOnTheCommandLinePortAndEditACopy()
+        {
+            SerialConfiguration.PreferableSelectedPort = 7;
+            var configuration = new GadgetConnectionConfiguration();
+            SerialConfiguration.PreferableSelectedPort = 0;
+            Assert.Equal(7, configuration.SerialConfig.SelectedPort);
+
+            var edited = (GadgetConnectionConfiguration)configuration.Clone();
+            edited.SerialConfig.SelectedPort = 3;
+            edited.EthernetConfig.IpPort = 5000;
+            edited.CommunicationConfig.StatusUpdateMS = 10;
+
+            Assert.Equal((7, 0, 0u), (configuration.SerialConfig.SelectedPort, configuration.EthernetConfig.IpPort, configuration.CommunicationConfig.StatusUpdateMS));
+        }
+
+        [Fact]
         public void ProductInfoRecordReadsBackWhatItWrote()
         {
             var record = new List<byte> { (byte)'3', (byte)'4', 0, 0, 0, 0, 0, 0x01, 0x02, 0x03 };
