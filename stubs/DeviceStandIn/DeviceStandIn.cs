@@ -22,7 +22,6 @@ namespace com.galnoria.iqFirmwareUpdate.Stubs
 
         private readonly TcpListener _listener;
         private readonly object _sync = new object();
-        private readonly bool _iqLink;
         private readonly byte[] _bootloaderVersion;
         private readonly Dictionary<IQCommChannel, byte[]> _pageBuffers = new Dictionary<IQCommChannel, byte[]>
         {
@@ -60,7 +59,6 @@ namespace com.galnoria.iqFirmwareUpdate.Stubs
         /// </summary>
         public DeviceStandIn(int port, bool iqLink, bool boot = false, byte[] applicationVersion = null)
         {
-            _iqLink = iqLink;
             _bootloaderVersion = iqLink ? new byte[] { 3, 0, 0, 0 } : new byte[] { 2, 0, 0, 0 };
             byte gadgetId = (byte)(iqLink ? 2 : 1);
             if (!boot)

@@ -1,4 +1,4 @@
-// Starts the gadget stand-in (see DeviceStandIn.cs): PORT iqlink|iqinterface [boot]
+// Stand-in for the gadget (see DeviceStandIn.cs), started as: PORT iqlink|iqinterface [boot]
 using System;
 using com.galnoria.iqFirmwareUpdate.Stubs;
 
