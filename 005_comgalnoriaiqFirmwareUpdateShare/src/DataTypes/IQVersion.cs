@@ -9,7 +9,7 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.DataTypes
     /// </summary>
     public class IQVersion
     {
-        public const int MaxParts = 4;
+        private const int MaxParts = 4;
 
         private readonly List<byte> _parts;
 
