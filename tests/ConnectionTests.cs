@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
-using System.Threading;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using com.galnoria.iqFirmwareUpdate.Shared.Communication;
 using com.galnoria.iqFirmwareUpdate.Shared.Configuration;
 using com.galnoria.iqFirmwareUpdate.Shared.DataTypes;
@@ -52,12 +52,9 @@ namespace com.galnoria.iqFirmwareUpdate.Tests
         {
             using var standIn = new DeviceStandIn(0, iqLink: false);
             const int port = 57;
-            File.Delete("COM" + port);
-            using var socat = Process.Start(new ProcessStartInfo("socat", $"PTY,link=COM{port},raw,echo=0 TCP:127.0.0.1:{standIn.Port}"));
+            using var socat = TestGadget.SerialPort(port, $"TCP:127.0.0.1:{standIn.Port}");
             try
             {
-                for (int i = 0; i < 100 && !File.Exists("COM" + port); i++)
-                    Thread.Sleep(50);
                 var configuration = new GadgetConnectionConfiguration { CommunicationType = CommunicationTypes.SerialPort };
                 configuration.SerialConfig.SelectedPort = port;
 
@@ -72,11 +69,58 @@ namespace com.galnoria.iqFirmwareUpdate.Tests
                 var refusal = Assert.Throws<IQCommException>(() => communicator.ProtocolCommunicator.SendRecvCommand(IQCommChannel.IQInterface, (byte)IQCommandBoot.WRITE_FLASH_BUFFER, wrongCrc));
                 Assert.Equal(0x1205, refusal.ErrCode);
                 Assert.Contains(IQCommErrorCodes.description[0x1205], refusal.Message);
+
+                Assert.Throws<IQCommException>(() => communicator.ProtocolCommunicator.SendRecvCommand(IQCommChannel.IQInterface, (byte)IQCommandBoot.WRITE_FLASH_BUFFER, new List<byte>(new byte[254])));
+
+                Parallel.For(0, 2, _ =>
+                {
+                    for (int i = 0; i < 200; i++)
+                        Assert.Equal("2.0.0.0", communicator.ReadBootloaderVersion().ToString());
+                });
             }
             finally
             {
                 socat.Kill();
             }
+        }
+
+        [Fact]
+        public void APortWhereNoGadgetAnswersIsLeftFree()
+        {
+            const int port = 58;
+            using var socat = TestGadget.SerialPort(port, "EXEC:cat");
+            try
+            {
+                var configuration = new GadgetConnectionConfiguration { CommunicationType = CommunicationTypes.SerialPort };
+                configuration.SerialConfig.SelectedPort = port;
+
+                Assert.Throws<IQCommException>(() => new Communicator(configuration));
+                Assert.True(socat.WaitForExit(5000));
+            }
+            finally
+            {
+                socat.Kill();
+            }
+        }
+
+        [Fact]
+        public void AReplyCutShortByTheGadgetFailsTheConnection()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task.Run(() =>
+            {
+                using var client = listener.AcceptTcpClient();
+                client.GetStream().Read(new byte[64]);
+                client.GetStream().Write(new byte[] { 5, 0x40 });
+            });
+            var configuration = new GadgetConnectionConfiguration { CommunicationType = CommunicationTypes.EthernetPort };
+            configuration.EthernetConfig.IpAddress = "127.0.0.1";
+            configuration.EthernetConfig.IpPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+
+            var connecting = Task.Run(() => new Communicator(configuration));
+            Assert.Throws<AggregateException>(() => connecting.Wait(5000));
+            listener.Stop();
         }
 
         [Fact]
@@ -125,6 +169,7 @@ namespace com.galnoria.iqFirmwareUpdate.Tests
             Assert.True(copy.HasRS232 && copy.IsIOLMaster && copy.IsIOLMonitor && copy.IsEMCTester && copy.HasTrigger);
             Assert.False(copy.HasUSB || copy.HasEthernet || copy.IsGenericDevice);
             Assert.Equal("A7", copy.SoftwareVariant);
+            Assert.Equal("3.4", copy.HardwareVersion.ToString());
         }
     }
 }

@@ -86,6 +86,7 @@ namespace com.galnoria.iqFirmwareUpdate.Tests
         [InlineData(IOLDataType.str, "abc", new byte[] { 0x61, 0x62, 0x63 })]
         [InlineData(IOLDataType.Bool, "True", new byte[] { 0xFF })]
         [InlineData(IOLDataType.uint16, "4660", new byte[] { 0x12, 0x34 })]
+        [InlineData(IOLDataType.int8, "-2", new byte[] { 0xFE })]
         public void ParameterValuesGoBetweenTextAndBytes(IOLDataType type, string text, byte[] bytes)
         {
             var value = new IOLData();
@@ -106,6 +107,10 @@ namespace com.galnoria.iqFirmwareUpdate.Tests
             value.FixedByteLength = 1;
             value.SetDataFromString(IOLDataType.uint16, "4660");
             Assert.True(value.IsError);
+
+            value.FixedByteLength = 4;
+            value.SetDataFromString(IOLDataType.str, "ab");
+            Assert.Equal("ab", value.GetDataString(IOLDataType.str));
         }
 
         [Fact]

@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
 using com.galnoria.iqFirmwareUpdate.Shared.Configuration;
 using com.galnoria.iqFirmwareUpdate.Shared.Interfaces;
 using com.galnoria.iqFirmwareUpdate.Stubs;
@@ -15,6 +18,20 @@ namespace com.galnoria.iqFirmwareUpdate.Tests
             configuration.EthernetConfig.IpAddress = "127.0.0.1";
             configuration.EthernetConfig.IpPort = standIn.Port;
             return configuration;
+        }
+
+        /// <summary>
+        /// Starts socat with the serial port COM&lt;port&gt; as a link in the working directory,
+        /// joined to the other address once the port is opened, and waits for the link. socat
+        /// ends when the port is closed.
+        /// </summary>
+        public static Process SerialPort(int port, string otherAddress)
+        {
+            File.Delete("COM" + port);
+            var socat = Process.Start(new ProcessStartInfo("socat", $"PTY,link=COM{port},raw,echo=0,wait-slave {otherAddress}"));
+            for (int i = 0; i < 100 && !File.Exists("COM" + port); i++)
+                Thread.Sleep(50);
+            return socat;
         }
     }
 

@@ -28,15 +28,23 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.Communication
             // Connects immediately. The steps after it depend on CurrentMode, so it must be set
             // before the identity and bootloader version are read.
             ProtocolCommunicator = CreateCommunicator(configuration);
-            CurrentMode = ProtocolCommunicator.CurrentMode;
-            // In boot mode the firmware version is not read and SwVersion stays null.
-            if (CurrentMode != IQGadgetOperatingMode.Boot)
-                SwVersion = new IQVersion(ProtocolCommunicator.ReadFirmwareVersion());
-            else
-                SwVersion = null;
-            // ReadIdentity also replaces ProductInfo.
-            DeviceIdentity = ReadIdentity();
-            BootloaderVersion = ReadBootloaderVersion();
+            try
+            {
+                CurrentMode = ProtocolCommunicator.CurrentMode;
+                // In boot mode the firmware version is not read and SwVersion stays null.
+                if (CurrentMode != IQGadgetOperatingMode.Boot)
+                    SwVersion = new IQVersion(ProtocolCommunicator.ReadFirmwareVersion());
+                else
+                    SwVersion = null;
+                // ReadIdentity also replaces ProductInfo.
+                DeviceIdentity = ReadIdentity();
+                BootloaderVersion = ReadBootloaderVersion();
+            }
+            catch (Exception)
+            {
+                ProtocolCommunicator.Dispose();
+                throw;
+            }
         }
 
         private static ProtocolCommunicator CreateCommunicator(GadgetConnectionConfiguration configuration)

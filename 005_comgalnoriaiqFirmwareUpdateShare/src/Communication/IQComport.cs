@@ -120,7 +120,15 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.Communication
 		private void Connect(uint serialPort)
 		{
 			openComport($"COM{serialPort}");
-			CurrentMode = ProtocolCommunicator.ReadOperatingMode(this);
+			try
+			{
+				CurrentMode = ProtocolCommunicator.ReadOperatingMode(this);
+			}
+			catch (Exception)
+			{
+				closeComport();
+				throw;
+			}
 		}
 
 		/// <summary>
@@ -147,16 +155,16 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.Communication
 			if (_serialPort == null)
 				throw new NullReferenceException("Serial port is not initialized");
 
-			// Drop stale bytes left in the input buffer
-			if (_serialPort.BytesToRead != 0)
-			{
-				// Otherwise leftover bytes would be read as this reply's length byte.
-				var staleData = new byte[_serialPort.BytesToRead];
-				_serialPort.Read(staleData, 0, staleData.Length);
-			}
-
 			lock (SyncObj)
 			{
+				// Drop stale bytes left in the input buffer
+				if (_serialPort.BytesToRead != 0)
+				{
+					// Otherwise leftover bytes would be read as this reply's length byte.
+					var staleData = new byte[_serialPort.BytesToRead];
+					_serialPort.Read(staleData, 0, staleData.Length);
+				}
+
 				// Order matters: the channel goes in first, so the length byte counts channel,
 				// command and data but not itself. A command with 2 data bytes gives
 				// [4][ch][cmd][d0][d1], 5 bytes, which is what get6bitChecksum requires. Channel

@@ -82,7 +82,10 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.Communication
 			var readCount = _tcpClient.GetStream().Read(pIn, 1, packetSize);
 			while (readCount < packetSize)
 			{
-				readCount += _tcpClient.GetStream().Read(pIn, readCount + 1, packetSize - readCount);
+				var read = _tcpClient.GetStream().Read(pIn, readCount + 1, packetSize - readCount);
+				if (read == 0)
+					throw new Exception("the end of the stream has been read");
+				readCount += read;
 			}
 
 			// packetSize 5 gives a 6-byte buffer and 3 payload bytes.
@@ -92,7 +95,15 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.Communication
 		public string Connect()
 		{
 			_tcpClient.Connect(new IPEndPoint(IPAddress.Parse(_ipAddress), _ipPort));
-			CurrentMode = ProtocolCommunicator.ReadOperatingMode(this);
+			try
+			{
+				CurrentMode = ProtocolCommunicator.ReadOperatingMode(this);
+			}
+			catch (Exception)
+			{
+				_tcpClient.Close();
+				throw;
+			}
 			return $"{_ipAddress}:{_ipPort}";
 		}
 
@@ -101,7 +112,8 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.Communication
 		/// </summary>
 		private void Disconnect()
 		{
-			_tcpClient.Client.Shutdown(SocketShutdown.Both);
+			if (_tcpClient.Connected)
+				_tcpClient.Client.Shutdown(SocketShutdown.Both);
 			_tcpClient.Close();
 		}
 

@@ -43,7 +43,7 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.Communication
 
 			// The transport adds the command and channel bytes, and the frame's one-byte length
 			// counts the data plus those two.
-			if (transmitData.Count > 254)
+			if (transmitData.Count > 253)
 			{
 				throw new IQCommException("send bytes number is too large");
 			}

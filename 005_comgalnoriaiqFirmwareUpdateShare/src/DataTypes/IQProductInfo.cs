@@ -193,7 +193,7 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.DataTypes
         public virtual List<byte> ToBytes()
         {
             List<byte> result = new List<byte>();
-            result.AddRange(_hardwareVersion.ToList());
+            result.AddRange(new[] { (byte)(_hardwareVersion.Major + 0x30), (byte)(_hardwareVersion.Minor + 0x30) });
             // Reversed so the serial number goes out big-endian, as FromBytes expects.
             result.AddRange(BitConverter.GetBytes((UInt64)_serialNumber).Reverse());
             result.AddRange(IOLDataTypeExtensions.CreateEmptyByteArray(8, 0));

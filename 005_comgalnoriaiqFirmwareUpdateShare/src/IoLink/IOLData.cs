@@ -115,7 +115,7 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.IoLink
 						dataBytes.Add((byte)Data);
 						break;
 					case IOLDataType.int8:
-						dataBytes.Add((byte)Data);
+						dataBytes.Add((byte)(sbyte)Data);
 						break;
 					case IOLDataType.uint16:
 						// BitConverter gives host byte order, so reversing yields big-endian on
@@ -139,13 +139,13 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.IoLink
 						break;
 				}
 				// Shorter values get leading zeros, e.g. uint8 7 with length 4 becomes 00 00 00
-				// 07. Longer values fail the check below.
+				// 07, and text gets trailing ones. Longer values fail the check below.
 				if (fixedByteLength != 0 && dataBytes.Count < fixedByteLength)
 				{
 					int padCount = fixedByteLength - dataBytes.Count;
 					for (int i = 0; i < padCount; i++)
 					{
-						dataBytes.Insert(0, (byte)0);
+						dataBytes.Insert(type == IOLDataType.str ? dataBytes.Count : 0, (byte)0);
 					}
 				}
 				if (dataBytes == null || fixedByteLength != 0 && dataBytes.Count != fixedByteLength)
@@ -318,6 +318,7 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.IoLink
 			switch (type)
 			{
 				case IOLDataType.hexar:
+				case IOLDataType.arr:
 				case IOLDataType.hex:
 				case IOLDataType.str:
 				case IOLDataType.bin:
