@@ -130,9 +130,14 @@ namespace com.galnoria.iqFirmwareUpdate
 
 			IsUpdateNotInProgress = false;
 
-			_deviceCommunicator.ExecuteUpdate(progress, firmwareFile);
-
-			IsUpdateNotInProgress = true;
+			try
+			{
+				_deviceCommunicator.ExecuteUpdate(progress, firmwareFile);
+			}
+			finally
+			{
+				IsUpdateNotInProgress = true;
+			}
 		}
 
 		public void CheckUpdateCompability()
@@ -142,9 +147,9 @@ namespace com.galnoria.iqFirmwareUpdate
 				throw new Exception("Invalid serial nummer: " + _deviceCommunicator?.ProductInfo?.SerialNumber);
 
 			var firmwareFileList = GetFirmwareFileList(_deviceCommunicator.DeviceIdentity);
-			// Sorts newest first, because x gets -1 whenever it is equal or greater. For example,
-			// 1.0, 2.1, 2.0 become 2.1, 2.0, 1.0.
-			firmwareFileList.Sort((x, y) => { return x.ApplicationVersion.IsEqualOrGreater(y.ApplicationVersion) ? -1 : 1; });
+			// Sorts newest first, because x gets -1 whenever it is greater and 0 when equal. For
+			// example, 1.0, 2.1, 2.0 become 2.1, 2.0, 1.0.
+			firmwareFileList.Sort((x, y) => { return x.ApplicationVersion.IsEqual(y.ApplicationVersion) ? 0 : x.ApplicationVersion.IsEqualOrGreater(y.ApplicationVersion) ? -1 : 1; });
 
 			var firmwareFileStringList = new List<string>();
 			if (GadgetConnectionConfiguration.ShowAllFwVersions)

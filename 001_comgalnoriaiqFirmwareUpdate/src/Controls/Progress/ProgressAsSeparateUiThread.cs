@@ -27,9 +27,9 @@ namespace com.galnoria.iqFirmwareUpdate.Controls.Progress
 
             _progressWindow = new ProgressWindow();
 
-            // ShowDialog blocks this thread until the window closes, so the Closed handler is
-            // attached only afterwards.
-            _progressWindow.ShowDialog();
+            // Show returns at once; the Closed handler below shuts down the dispatcher that
+            // Dispatcher.Run keeps going until then.
+            _progressWindow.Show();
             _progressWindow.Closed += (sender2, e2) => {
                 _progressWindow.Dispatcher.InvokeShutdown();
                 Dispatcher.CurrentDispatcher.InvokeShutdown();
@@ -38,6 +38,7 @@ namespace com.galnoria.iqFirmwareUpdate.Controls.Progress
             Dispatcher.Run();
             });
 
+            t.SetApartmentState(ApartmentState.STA);
             t.Start();
 
             // Wait until _progressWindow will be correctly initialized in different thread.
