@@ -106,7 +106,7 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.Bootloader
             string buffer = "";
             for (int i = 0; i < array.Length; i++)
             {
-                byte akey = (byte)array[i];
+                byte akey = array[i];
                 buffer += (i != array.Length - 1) ? String.Format("0x{0:x2}, ", akey) : String.Format("0x{0:x2}", akey);
                 n += 1;
                 // Sixteen values per line; a shorter last line is flushed after the loop.

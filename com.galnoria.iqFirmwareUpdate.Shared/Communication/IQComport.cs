@@ -87,8 +87,7 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.Communication
 			if (_serialConfig.SelectedPort == 0)
 			{
 				// Pick the available COM ports to connect
-				ComportsToSearch = (from s in SerialPort.GetPortNames()
-									select s)
+				ComportsToSearch = SerialPort.GetPortNames()
 								.ToList().ConvertAll(delegate (String item)
 								{ return uint.Parse(item.Substring(3)); });
 			}
@@ -220,7 +219,7 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.Communication
 					throw new IQCommException("iq comm channel is not confirmed within response");
 				}
 
-				if (pIn[2] != (Convert.ToByte(0x80) | ICO))
+				if (pIn[2] != (0x80 | ICO))
 				{
 					throw new IQCommException("IQI command confirmation is absent");
 				}

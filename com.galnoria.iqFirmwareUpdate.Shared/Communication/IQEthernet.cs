@@ -46,9 +46,8 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.Communication
 		{
 			while (_tcpClient != null && _tcpClient.Available > 0)
 			{
-				byte[] tmp;
-				tmp = new byte[_tcpClient.Available + 1];
-				_tcpClient.GetStream().Read(tmp, 0, _tcpClient.Available);
+				var staleData = new byte[_tcpClient.Available + 1];
+				_tcpClient.GetStream().Read(staleData, 0, _tcpClient.Available);
 			}
 		}
 
@@ -104,7 +103,7 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.Communication
 				_tcpClient.Close();
 				throw;
 			}
-			return $"{_ipAddress}:{_ipPort}";
+			return ConnectionString;
 		}
 
 		/// <summary>

@@ -113,15 +113,13 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.Communication
 			writeIQParData.Add((byte)number);
 			writeIQParData.AddRange(data);
 
-			UInt16 tmp = 0;
-
 			try
 			{
 				SendRecvCommand(IQCommChannel.IOLink, IQCommand.WriteIQPar, writeIQParData);
 			}
 			catch (Exception err)
 			{
-				throw new IQCommException(tmp, number.ToString() + " can not be written, " + err.Message);
+				throw new IQCommException(0, number.ToString() + " can not be written, " + err.Message);
 			}
 		}
 
@@ -147,7 +145,7 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.Communication
 		/// </summary>
 		public void WriteToolId(byte toolID)
 		{
-			var data = new List<byte> { 0x09, toolID };
+			var data = new List<byte> { (byte)IQPar.IQParSWToolID, toolID };
 			SendRecvCommand(IQCommChannel.IQInterface, IQCommand.WriteIQPar, data);
 		}
 
@@ -449,7 +447,7 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.Communication
 			var req = new IQODRequest();
 			req.Type = (IQODReqType)recvData[0];
 			req.Index = (UInt16)(recvData[2] * 0x100 + recvData[1]);
-			req.SubIndex = (byte)recvData[3];
+			req.SubIndex = recvData[3];
 			recvData.RemoveRange(0, 4);
 			if ((req.Type == IQODReqType.WriteErr) || (req.Type == IQODReqType.ReadErr))
 			{
@@ -476,15 +474,13 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.Communication
 		{
 			// The ISDU bytes go out unchanged. Failures are rethrown with code 0 and the original
 			// message.
-			UInt16 tmp = 0;
-
 			try
 			{
 				SendRecvCommand(IQCommChannel.IOLink, IQCommand.AddISDU, isdu);
 			}
 			catch (Exception err)
 			{
-				throw new IQCommException(tmp, "Can not add ISDU, " + err.Message);
+				throw new IQCommException(0, "Can not add ISDU, " + err.Message);
 			}
 		}
 
@@ -498,7 +494,6 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.Communication
 		/// <example>result[0] - length << result[0] - (from len) is an ISDU</example>
 		public List<byte> GetISDU(UInt16 address)
 		{
-			UInt16 tmp = 0;
 			// The address goes low byte first.
 			var input = new List<byte>();
 			input.Add((byte)((address) & 0xFF));
@@ -509,7 +504,7 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.Communication
 			}
 			catch (Exception err)
 			{
-				throw new IQCommException(tmp, "Can not add ISDU, " + err.Message);
+				throw new IQCommException(0, "Can not add ISDU, " + err.Message);
 			}
 
 		}
@@ -519,7 +514,7 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.Communication
 			var cmd = new List<byte>();
 			cmd.Add((byte)((index) & 0xFF));
 			cmd.Add((byte)((index >> 8) & 0xFF));
-			cmd.Add((byte)subindex);
+			cmd.Add(subindex);
 			cmd.AddRange(value);
 
 			SendRecvCommand(IQCommChannel.IOLink, IQCommand.SetISDUVal, cmd);
@@ -529,7 +524,7 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.Communication
 			var cmd = new List<byte>();
 			cmd.Add((byte)((index) & 0xFF));
 			cmd.Add((byte)((index >> 8) & 0xFF));
-			cmd.Add((byte)subindex);
+			cmd.Add(subindex);
 
 			return SendRecvCommand(IQCommChannel.IOLink, IQCommand.GetISDUVal, cmd);
 		}

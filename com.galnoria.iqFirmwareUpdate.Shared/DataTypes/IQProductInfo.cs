@@ -195,7 +195,7 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.DataTypes
             List<byte> result = new List<byte>();
             result.AddRange(new[] { (byte)(_hardwareVersion.Major + 0x30), (byte)(_hardwareVersion.Minor + 0x30) });
             // Reversed so the serial number goes out big-endian, as FromBytes expects.
-            result.AddRange(BitConverter.GetBytes((UInt64)_serialNumber).Reverse());
+            result.AddRange(BitConverter.GetBytes(_serialNumber).Reverse());
             result.AddRange(IOLDataTypeExtensions.CreateEmptyByteArray(8, 0));
             UInt16 mode = (UInt16)(((HasRS232) ?  (UInt16)SupportedMode.RS232: (UInt16)SupportedMode.Empty) |
                                    ((HasUSB) ? (UInt16)SupportedMode.USB : (UInt16)SupportedMode.Empty) |
@@ -208,7 +208,7 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.DataTypes
             result.AddRange(_softwareVariant);
 
             byte cspec = (byte)((HasTrigger) ? CustomerSpecific.Trigger : CustomerSpecific.Empty);
-            result.Add((byte)cspec);
+            result.Add(cspec);
             result.Add(0);
             return result;
         }

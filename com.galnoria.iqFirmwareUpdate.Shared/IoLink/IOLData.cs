@@ -145,7 +145,7 @@ namespace com.galnoria.iqFirmwareUpdate.Shared.IoLink
 					int padCount = fixedByteLength - dataBytes.Count;
 					for (int i = 0; i < padCount; i++)
 					{
-						dataBytes.Insert(type == IOLDataType.str ? dataBytes.Count : 0, (byte)0);
+						dataBytes.Insert(type == IOLDataType.str ? dataBytes.Count : 0, 0);
 					}
 				}
 				if (dataBytes == null || fixedByteLength != 0 && dataBytes.Count != fixedByteLength)

@@ -30,7 +30,7 @@ namespace com.galnoria.iqFirmwareUpdate.Controls.Progress
             // Show returns at once; the Closed handler below shuts down the dispatcher that
             // Dispatcher.Run keeps going until then.
             _progressWindow.Show();
-            _progressWindow.Closed += (sender2, e2) => {
+            _progressWindow.Closed += (sender, e) => {
                 _progressWindow.Dispatcher.InvokeShutdown();
                 Dispatcher.CurrentDispatcher.InvokeShutdown();
                 _progressWindow = null;
